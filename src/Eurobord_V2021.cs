@@ -74,8 +74,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load or lookup failure is swallowed, leaving the fields null; calls below then
-            // fail with a null reference.
+            // Any load or lookup failure is thrown on with its cause, so the static constructor fails
+            // rather than leaving the fields null.
             try
             {
                 Assembly asm = Assembly.LoadFrom(dllFile);
@@ -88,7 +88,10 @@ namespace Subassembly
                 _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                throw new System.ApplicationException("Failed to load proxy dll " + dllFile + "!", e);
+            }
         }
 
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
@@ -101,7 +104,10 @@ namespace Subassembly
                 System.CodeDom.Compiler.CompilerResults cr = cscp.CompileAssemblyFromSource(compileParameter, new string[] { sourceCodes });
                 if (cr.Errors.HasErrors)
                 {//output errors
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    string errors = "";
+                    foreach (System.CodeDom.Compiler.CompilerError error in cr.Errors)
+                        errors += Environment.NewLine + error.ToString();
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + errors);
                 }
             }
         }

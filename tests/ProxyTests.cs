@@ -63,17 +63,25 @@ public class ProxyTests
     }
 
     [Fact]
-    public void ABrokenOrMissingTemplateFailsTheStaticConstructor()
+    public void ABrokenOrMissingTemplateOrABrokenProxyFailsTheStaticConstructor()
     {
         string folder = NewFolder(false);
         File.WriteAllText(Path.Combine(folder, "ProxyDllTemplate.tpl"), "not C#");
         var run = Run(folder);
         Assert.NotEqual(0, run.Exit);
         Assert.Contains("Failed to compile assembly from source!", run.Err);
+        Assert.Contains("error CS", run.Err);
         Assert.False(File.Exists(ProxyDll(folder)));
 
         run = Run(NewFolder(false));
         Assert.NotEqual(0, run.Exit);
         Assert.Contains("ProxyDllTemplate.tpl", run.Err);
+
+        folder = NewFolder(false);
+        File.WriteAllText(ProxyDll(folder), "not a dll");
+        run = Run(folder);
+        Assert.NotEqual(0, run.Exit);
+        Assert.Contains("Failed to load proxy dll", run.Err);
+        Assert.Contains("BadImageFormatException", run.Err);
     }
 }
