@@ -27,8 +27,8 @@ namespace Subassembly
             string executingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dllFile = Path.Combine(executingDirectory, "d8b00dd4b6a540bd92d0195e10b985d5_Proxy.dll");
 
-            string windowsFormsDirectory = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-            string templateFile = Path.Combine(windowsFormsDirectory, "ProxyDllTemplate.tpl");
+            string applicationDirectory = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            string templateFile = Path.Combine(applicationDirectory, "ProxyDllTemplate.tpl");
 
             bool needToCompileProxy = false;
             // A missing dll always forces a compile, which reads the template unconditionally, so
