@@ -112,7 +112,7 @@ namespace Subassembly
             }
         }
 
-public void Draw()
+        public void Draw()
         {
             _DrawMethod.Invoke(_subassemblyProxy, null);
         }
